@@ -124,6 +124,8 @@ namespace CustDMExt
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.WorkingDirectory = visualWgetDir;
             process.Start();
+            // The browser process lives long; its handle to the downloader is no longer needed.
+            process.Dispose();
         }
     }
 }
