@@ -51,15 +51,7 @@ namespace CustDMExt
             pmk.GetDisplayName(pbc, null, out url);
 
             // Check URI
-            Uri uri;
-            try
-            {
-                uri = new Uri(url, UriKind.Absolute);
-            }
-            catch
-            {
-                throw;
-            }
+            Uri uri = new Uri(url, UriKind.Absolute);
 
             // Check URI scheme
             bool badScheme = (uri.Scheme != "ftp") && (uri.Scheme != "http");
