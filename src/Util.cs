@@ -37,15 +37,12 @@ namespace CustDMExt
 
             try
             {
-                // Make sure the memory ptrToSplitArgs to is freed, even upon failure
-                IntPtr p = ptrToSplitArgs;
-                int i = 0;
-
-                executableName = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, i));
+                // Make sure the memory ptrToSplitArgs points to is freed, even upon failure
+                executableName = Marshal.PtrToStringUni(Marshal.ReadIntPtr(ptrToSplitArgs));
                 // numberOfArgs counts the placeholder, so the result has one slot fewer.
                 splitArgs = new string[numberOfArgs - 1];
 
-                for (i = 0; i < splitArgs.Length; i++)
+                for (int i = 0; i < splitArgs.Length; i++)
                     splitArgs[i] =
                         Marshal.PtrToStringUni(
                             Marshal.ReadIntPtr(ptrToSplitArgs, (i + 1) * IntPtr.Size));
@@ -54,7 +51,7 @@ namespace CustDMExt
             }
             finally
             {
-                // Free memory obtained by CommandLineToArgW
+                // Free memory obtained by CommandLineToArgvW
                 Marshal.FreeHGlobal(ptrToSplitArgs);
             }
         }
@@ -103,8 +100,7 @@ namespace CustDMExt
                     string name = parts[0].Trim();
                     if (String.Compare(name, settingName, true) == 0)
                     {
-                        string value = parts[1].Trim();
-                        return value;
+                        return parts[1].Trim();
                     }
                 }
             }
