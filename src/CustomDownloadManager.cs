@@ -65,13 +65,13 @@ namespace CustDMExt
             }
 
             // Check for file types to be downloaded
-            string[] acceptUrlRegexps = Util.CmdLineArgsToArgs(Util.GetSetting("DefDlUrlRegexps", ""));
+            string[] urlRegexps = Util.CmdLineArgsToArgs(Util.GetSetting("DefDlUrlRegexps", ""));
             bool acceptAll = true;
             int i;
             // After the loop, i is below Length only if some include pattern matched.
-            for (i = 0; i < acceptUrlRegexps.Length; i += 2)
+            for (i = 0; i < urlRegexps.Length; i += 2)
             {
-                String urlRule = acceptUrlRegexps[i];
+                String urlRule = urlRegexps[i];
                 if (urlRule != "")
                 {
                     Regex acceptUrlRegexp = new Regex(urlRule);
@@ -87,15 +87,15 @@ namespace CustDMExt
             }
             // The link is rejected only if at least one non-empty include pattern exists and none
             // of them matched. With no include patterns, every link passes.
-            if ((i >= acceptUrlRegexps.Length) && !acceptAll)
+            if ((i >= urlRegexps.Length) && !acceptAll)
             {
                 throw new Exception();
             }
             // Exclude patterns are checked after the include step and reject the link even when an
             // include pattern matched.
-            for (int j = 1; j < acceptUrlRegexps.Length; j += 2)
+            for (int j = 1; j < urlRegexps.Length; j += 2)
             {
-                String urlRule = acceptUrlRegexps[j];
+                String urlRule = urlRegexps[j];
                 if (urlRule != "")
                 {
                     Regex excludeUrlExp = new Regex(urlRule);
